@@ -12,10 +12,12 @@ namespace ObdaZo.Launcher.Infrastructure;
 
 public sealed record LauncherSelfUpdateResult(string InstalledVersion, string RollbackPath);
 
+public sealed record LauncherSelfUpdateCommand(int ParentProcessId, string PackagePath, string Version, long SizeBytes, string Sha256, string SignatureThumbprint, bool AllowUnsigned);
+
 public static class LauncherSelfUpdater
 {
     public const string BootstrapSwitch = "--obdazo-apply-update";
-    private const string BootstrapPrefix = "ObdaZo.Launcher.UpdateBootstrap-";
+    internal const string BootstrapPrefix = "ObdaZo.Launcher.UpdateBootstrap-";
     private const string SingleInstanceMutexName = "ObdaZo.PlayerLauncher.SingleInstance";
 
     public static bool IsBootstrapInvocation(IEnumerable<string> arguments)

@@ -1,0 +1,49 @@
+using Xunit;
+
+namespace ObdaZo.Launcher.Tests;
+
+/// <summary>The app's WPF-free rules, compiled in as linked files.</summary>
+public class AppRulesTests
+{
+    [Fact]
+    public void Push_to_talk_reports_transitions_and_fails_closed_after_a_forced_mute()
+    {
+        var ptt = new PushToTalkSafetyController();
+        ptt.SetContext(true, true);
+        Assert.False(new PushToTalkSafetyController().SampleKeyboard(true));
+        Assert.True(ptt.SampleKeyboard(true));
+        Assert.True(ptt.DesiredUnmuted);
+        Assert.True(ptt.ForceSafeMute());
+        Assert.False(ptt.SampleKeyboard(true));
+        Assert.False(ptt.DesiredUnmuted);
+        Assert.False(ptt.SampleKeyboard(false));
+        Assert.True(ptt.SampleKeyboard(true));
+        Assert.True(ptt.SetContext(true, connected: false));
+        Assert.False(ptt.SetContext(true, true));
+        Assert.True(ptt.PointerDown());
+        Assert.True(ptt.ResetForServerSwitch());
+    }
+
+    [Fact]
+    public void Runtime_mode_keeps_a_local_candidate_apart()
+    {
+        var candidate = LauncherRuntimeMode.FromArguments(["--LOCAL-CANDIDATE"]);
+        var stable = LauncherRuntimeMode.FromArguments([]);
+        Assert.False(candidate.AllowsInstalledStateMutation);
+        Assert.True(stable.AllowsInstalledStateMutation);
+        Assert.NotEqual(stable.MutexName, candidate.MutexName);
+        Assert.NotEqual(stable.ActivationEventName, candidate.ActivationEventName);
+    }
+
+    [Fact]
+    public void Voice_page_policy_forwards_only_safe_proxies_and_trusts_only_the_voice_page()
+    {
+        Assert.Equal("--proxy-server=proxy:8080 --proxy-bypass-list=obdazo.ru", VoiceWebViewPolicy.BuildAdditionalBrowserArguments(true, " proxy:8080 "));
+        Assert.Equal("", VoiceWebViewPolicy.BuildAdditionalBrowserArguments(true, "proxy:8080 --evil"));
+        Assert.Equal("", VoiceWebViewPolicy.BuildAdditionalBrowserArguments(false, "proxy:8080"));
+        Assert.True(VoiceWebViewPolicy.IsTrustedNavigation(VoiceWebViewPolicy.PageUri.AbsoluteUri));
+        Assert.False(VoiceWebViewPolicy.IsTrustedNavigation("https://obdazo.ru/assets/other.html"));
+        Assert.False(VoiceWebViewPolicy.EvaluateNavigationCompletion(true, null, "https://evil.example/").Ready);
+        Assert.Contains("неизвестная сетевая ошибка", VoiceWebViewPolicy.EvaluateNavigationCompletion(false, " ", null).Status);
+    }
+}
