@@ -24,3 +24,12 @@ public static class VoiceConnectionPolicy
         if (string.IsNullOrWhiteSpace(join.Token) || string.IsNullOrWhiteSpace(join.Identity)) throw new InvalidOperationException("Voice API вернул неполные данные подключения.");
     }
 }
+
+public static class VoiceBackendPolicy
+{
+    /// <summary>
+    /// "native" in any case selects the native LiveKit backend; anything else, including null, is
+    /// the embedded web page.
+    /// </summary>
+    public static string Normalize(string? configuredBackend) => string.Equals(configuredBackend, "native", StringComparison.OrdinalIgnoreCase) ? "native" : "webview";
+}
