@@ -167,7 +167,7 @@ public partial class App : Application
                 services.AddSingleton<Infrastructure.LauncherSnapshotCache>();
                 services.AddHttpClient<Core.IPlayerLauncherApi, PlayerLauncherApi>(client =>
                     {
-                        client.BaseAddress = new("https://launcher-portal.example/");
+                        client.BaseAddress = FirstPartyUriPolicy.Origin;
                         client.Timeout = TimeSpan.FromSeconds(20);
                         client.DefaultRequestHeaders.UserAgent.ParseAdd("ObdaZo-PlayerLauncher/" + ProductVersion);
                     })
@@ -176,7 +176,7 @@ public partial class App : Application
                 // image requests.
                 services.AddHttpClient<SafeUpdateDownloader>(client =>
                     {
-                        client.BaseAddress = new("https://launcher-portal.example/");
+                        client.BaseAddress = FirstPartyUriPolicy.Origin;
                         client.Timeout = TimeSpan.FromMinutes(10);
                         client.DefaultRequestHeaders.UserAgent.ParseAdd("ObdaZo-PlayerLauncher/" + ProductVersion);
                     })

@@ -4,7 +4,13 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 namespace ObdaZo.Launcher;
-public sealed record FirstPartyImageSourceResult(BitmapSource Source, bool UsedFallback, string? PrimaryError);
+public sealed record FirstPartyImageSourceResult(BitmapSource? Source, bool UsedFallback, string? PrimaryError)
+{
+    /// <summary>
+    /// A passed error means the primary image was not shown, so the result counts as a fallback.
+    /// </summary>
+    public FirstPartyImageSourceResult(BitmapSource? source, string? primaryError) : this(source, primaryError is not null, primaryError) { }
+}
 public sealed class FirstPartyImage : Image
 {
     public static readonly DependencyProperty SourceUrlProperty = DependencyProperty.Register(nameof(SourceUrl), typeof(string), typeof(FirstPartyImage), new PropertyMetadata(string.Empty, OnImagePropertyChanged));

@@ -30,7 +30,7 @@ public partial class ServerChatWindow : Window
   {
     try
     {
-      var chat = await _api.GetServerChatAsync(_server.Id);
+      var chat = await _api.GetServerChatAsync(_server.Id, CancellationToken.None);
       // Replaces the whole list with the server's copy on every refresh, with no merging.
       _messages.Clear();
       foreach (var message in chat.Messages) _messages.Add(message);
@@ -52,9 +52,9 @@ public partial class ServerChatWindow : Window
     {
       // Private mode is checked before edit and reply. Each mode click clears the other two, so at
       // most one is set.
-      if (_privateUserId is int privateUserId) { await _api.SendPrivateMessageAsync(privateUserId, body); MessageBox.Show("Личное сообщение отправлено.", "Личные сообщения"); }
-      else if (_editingId is long editingId) await _api.EditServerChatAsync(_server.Id, editingId, body);
-      else await _api.SendServerChatAsync(_server.Id, body, _replyId);
+      if (_privateUserId is int privateUserId) { await _api.SendPrivateMessageAsync(privateUserId, body, CancellationToken.None); MessageBox.Show("Личное сообщение отправлено.", "Личные сообщения"); }
+      else if (_editingId is long editingId) await _api.EditServerChatAsync(_server.Id, editingId, body, CancellationToken.None);
+      else await _api.SendServerChatAsync(_server.Id, body, _replyId, CancellationToken.None);
       // Runs only after a successful call. On failure the text and mode are kept, so the user can
       // retry.
       Composer.Clear(); ResetMode(); await RefreshAsync();
@@ -77,7 +77,7 @@ public partial class ServerChatWindow : Window
   }
   private void Profile_Click(object sender, RoutedEventArgs e) {
     if ((sender as Button)?.Tag is not ServerChatMessage message) return;
-    new UserProfileWindow($"https://community.example/users/{message.UserId}") { Owner = this }.Show();
+    new UserProfileWindow($"{Infrastructure.FirstPartyUriPolicy.Origin}users/{message.UserId}") { Owner = this }.Show();
   }
   private async void Like_Click(object sender, RoutedEventArgs e) => await ReactAsync(sender, 1);
   private async void Dislike_Click(object sender, RoutedEventArgs e) => await ReactAsync(sender, -1);
@@ -86,21 +86,21 @@ public partial class ServerChatWindow : Window
     if ((sender as Button)?.Tag is not ServerChatMessage message) return;
     // Clicking the reaction the viewer already gave sends 0 and clears it; otherwise the new value
     // replaces the old one. With ViewerReaction 1, a like sends 0 and a dislike sends -1.
-    try { await _api.ReactServerChatAsync(_server.Id, message.Id, message.ViewerReaction == reaction ? 0 : reaction); await RefreshAsync(); }
+    try { await _api.ReactServerChatAsync(_server.Id, message.Id, message.ViewerReaction == reaction ? 0 : reaction, CancellationToken.None); await RefreshAsync(); }
     catch (Exception exception) { MessageBox.Show(exception.Message, "Реакция", MessageBoxButton.OK, MessageBoxImage.Warning); }
   }
   private async void Delete_Click(object sender, RoutedEventArgs e)
   {
     // The confirmation is shown only when the button carries a message.
     if ((sender as Button)?.Tag is not ServerChatMessage message || MessageBox.Show("Удалить это сообщение?", "Чат", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-    try { await _api.DeleteServerChatAsync(_server.Id, message.Id); await RefreshAsync(); }
+    try { await _api.DeleteServerChatAsync(_server.Id, message.Id, CancellationToken.None); await RefreshAsync(); }
     catch (Exception exception) { MessageBox.Show(exception.Message, "Удаление", MessageBoxButton.OK, MessageBoxImage.Warning); }
   }
   private async void Ban_Click(object sender, RoutedEventArgs e)
   {
     if ((sender as Button)?.Tag is not ServerChatMessage message || MessageBox.Show($"Запретить {message.Nickname} писать в чат на 1 час?", "Модерация", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
     // Duration is in minutes: 60 is the one hour named in the prompt.
-    try { await _api.BanServerChatUserAsync(_server.Id, message.UserId, 60, "Нарушение правил чата"); await RefreshAsync(); }
+    try { await _api.BanServerChatUserAsync(_server.Id, message.UserId, 60, "Нарушение правил чата", CancellationToken.None); await RefreshAsync(); }
     catch (Exception exception) { MessageBox.Show(exception.Message, "Модерация", MessageBoxButton.OK, MessageBoxImage.Warning); }
   }
   private void Format_Click(object sender, RoutedEventArgs e)

@@ -167,7 +167,7 @@ public partial class VoiceWindow : Window
             Web.CoreWebView2.Settings.IsPasswordAutosaveEnabled = false;
             _embeddedVoicePage = VoiceWebViewPolicy.LoadEmbeddedPage();
             Web.CoreWebView2.AddWebResourceRequestedFilter(
-                "https://obdazo.example/assets/player-launcher-voice.html*",
+                VoiceWebViewPolicy.PageFilter,
                 CoreWebView2WebResourceContext.Document,
                 CoreWebView2WebResourceRequestSourceKinds.Document);
             Web.CoreWebView2.WebResourceRequested += OnWebResourceRequested;
@@ -425,7 +425,7 @@ public partial class VoiceWindow : Window
         // permission is denied.
         var trustedDocument = Uri.TryCreate(e.Uri, UriKind.Absolute, out var documentUri) &&
                               documentUri.Scheme == Uri.UriSchemeHttps &&
-                              string.Equals(documentUri.Host, "obdazo.example", StringComparison.OrdinalIgnoreCase);
+                              string.Equals(documentUri.Host, FirstPartyUriPolicy.Origin.Host, StringComparison.OrdinalIgnoreCase);
         e.State = e.PermissionKind == CoreWebView2PermissionKind.Microphone && trustedDocument
             ? CoreWebView2PermissionState.Allow
             : CoreWebView2PermissionState.Deny;
@@ -605,7 +605,7 @@ public partial class VoiceWindow : Window
                     throw new InvalidOperationException("Native LiveKit backend не инициализирован.");
                 }
                 NativeStatus.Text = "Native LiveKit: подключение с короткоживущим токеном…";
-                await _nativeBackend.ConnectAsync(join, mode == "ptt");
+                await _nativeBackend.ConnectAsync(join, mode == "ptt", CancellationToken.None);
                 if (mode == "auto")
                 {
                     await _nativeBackend.SetMicrophoneEnabledAsync(true);
