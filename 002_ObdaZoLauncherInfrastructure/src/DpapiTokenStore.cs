@@ -29,23 +29,8 @@ public sealed class DpapiTokenStore : ITokenStore
         }
     }
 
-    /// <summary>
-    /// Writes a sibling temp file and moves it over the old one, as LauncherSnapshotCache does.
-    /// </summary>
     public void Save(string token)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        var temp = _path + ".tmp";
-        try
-        {
-            File.WriteAllBytes(temp, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), Entropy, DataProtectionScope.CurrentUser));
-            File.Move(temp, _path, true);
-        }
-        finally
-        {
-            try { if (File.Exists(temp)) File.Delete(temp); } catch { }
-        }
-    }
+        => AtomicFileWriter.Write(_path, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), Entropy, DataProtectionScope.CurrentUser));
 
     public void Clear()
     {

@@ -39,17 +39,5 @@ public sealed class JsonSettingsStore : ISettingsStore
     }
 
     public void Save(LauncherSettings settings)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        var temp = _path + ".tmp";
-        try
-        {
-            File.WriteAllText(temp, JsonSerializer.Serialize(settings, JsonOptions));
-            File.Move(temp, _path, true);
-        }
-        finally
-        {
-            try { if (File.Exists(temp)) File.Delete(temp); } catch { }
-        }
-    }
+        => AtomicFileWriter.Write(_path, JsonSerializer.SerializeToUtf8Bytes(settings, JsonOptions));
 }

@@ -27,19 +27,7 @@ public static class LauncherProtocolRegistration
     }
 
     public static void StoreActivation(IEnumerable<string> args)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(ActivationPath)!);
-        var temp = ActivationPath + ".tmp";
-        try
-        {
-            File.WriteAllText(temp, JsonSerializer.Serialize(args.ToArray()));
-            File.Move(temp, ActivationPath, true);
-        }
-        finally
-        {
-            try { if (File.Exists(temp)) File.Delete(temp); } catch { }
-        }
-    }
+        => AtomicFileWriter.Write(ActivationPath, JsonSerializer.SerializeToUtf8Bytes(args.ToArray()));
 
     /// <summary>
     /// Returns the stored arguments once and deletes them; none, or an unreadable file, gives an
