@@ -25,7 +25,7 @@ public static class LauncherInstallation
                 {
                     if (process.Id == Environment.ProcessId) continue;
                     var path = process.MainModule?.FileName;
-                    if (path is null || !PathsEqual(path, StableExecutablePath)) continue;
+                    if (path is null || !LauncherSelfUpdater.PathsEqual(path, StableExecutablePath)) continue;
                     if (ReadVersion(path) is { } running && running >= current) continue;
                     if (process.CloseMainWindow()) process.WaitForExit(TimeSpan.FromSeconds(5));
                 }
@@ -43,7 +43,7 @@ public static class LauncherInstallation
     {
         if (LauncherStoragePath.PackageFamilyName is not null) return false;
         var current = Environment.ProcessPath;
-        if (string.IsNullOrWhiteSpace(current) || !File.Exists(current) || PathsEqual(current, StableExecutablePath)) return false;
+        if (string.IsNullOrWhiteSpace(current) || !File.Exists(current) || LauncherSelfUpdater.PathsEqual(current, StableExecutablePath)) return false;
         if (!File.Exists(StableExecutablePath) || ReadVersion(StableExecutablePath) is not { } stable || stable < (ReadVersion(current) ?? new Version(0, 0)))
         {
             var temp = StableExecutablePath + ".install-" + Guid.NewGuid().ToString("N");
@@ -74,7 +74,4 @@ public static class LauncherInstallation
 
     private static Version? ReadVersion(string path)
         => Version.TryParse(FileVersionInfo.GetVersionInfo(path).FileVersion, out var version) ? version : null;
-
-    private static bool PathsEqual(string left, string right) =>
-        string.Equals(Path.GetFullPath(left), Path.GetFullPath(right), StringComparison.OrdinalIgnoreCase);
 }

@@ -376,7 +376,7 @@ public static class LauncherSelfUpdater
         return value;
     }
 
-    private static bool PathsEqual(string left, string right) =>
+    internal static bool PathsEqual(string left, string right) =>
         string.Equals(Path.GetFullPath(left), Path.GetFullPath(right), StringComparison.OrdinalIgnoreCase);
 
     private static bool HashesMatch(string left, string right)
@@ -489,7 +489,7 @@ internal static class AtomicLauncherFile
     /// <summary>
     /// Failure to delete a leftover file is ignored so it never hides the real result or exception.
     /// </summary>
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); }
         catch (IOException) { }

@@ -50,16 +50,9 @@ public sealed class SafeUpdateDownloader(HttpClient http)
         }
         catch
         {
-            TryDelete(temp);
-            TryDelete(target);
+            AtomicLauncherFile.TryDelete(temp);
+            AtomicLauncherFile.TryDelete(target);
             throw;
         }
-    }
-
-    private static void TryDelete(string path)
-    {
-        try { if (File.Exists(path)) File.Delete(path); }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
     }
 }
