@@ -1,3 +1,4 @@
+using ObdaZo.Launcher.Core;
 using Xunit;
 
 namespace ObdaZo.Launcher.Tests;
@@ -45,5 +46,37 @@ public class AppRulesTests
         Assert.False(VoiceWebViewPolicy.IsTrustedNavigation("https://obdazo.ru/assets/other.html"));
         Assert.False(VoiceWebViewPolicy.EvaluateNavigationCompletion(true, null, "https://evil.example/").Ready);
         Assert.Contains("неизвестная сетевая ошибка", VoiceWebViewPolicy.EvaluateNavigationCompletion(false, " ", null).Status);
+    }
+
+    [Fact]
+    public async Task Native_backend_reads_its_state_back_from_the_library_and_throws_its_errors()
+    {
+        Assert.True(NativeLiveKitBackend.IsAvailable(out var diagnostics), diagnostics);
+        await using var backend = new NativeLiveKitBackend();
+        Assert.False(backend.Connected || backend.MicrophoneEnabled);
+        Assert.StartsWith("AmeLiveKitNative ", diagnostics);
+        Assert.EndsWith(backend.SdkVersion, diagnostics);
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => backend.SetMicrophoneEnabledAsync(true));
+        Assert.Equal("not connected", refused.Message);
+        refused = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => backend.ConnectAsync(new VoiceJoin("wss://voice", "", "room", "me", null), false, CancellationToken.None));
+        Assert.Equal("empty token", refused.Message);
+        Assert.False(backend.Connected);
+
+        await backend.ConnectAsync(new VoiceJoin("wss://voice", "token", "room", "me", null), true, CancellationToken.None);
+        await backend.SetMicrophoneEnabledAsync(true);
+        await backend.SetParticipantMutedAsync("other \"one\"", true);
+        await backend.RefreshStatsAsync();
+        Assert.True(backend.Connected && backend.MicrophoneEnabled);
+        Assert.Equal(0ul, backend.AudioBytesSent);
+        var participants = await backend.GetParticipantsAsync();
+        Assert.Equal(new NativeVoiceParticipant("local", "local", null, false, true, false, false), participants[0]);
+        Assert.Equal(new NativeVoiceParticipant("other \"one\"", "other \"one\"", null, false, false, false, true), participants[1]);
+
+        await backend.DisconnectAsync();
+        await backend.RefreshStatsAsync();
+        Assert.False(backend.Connected || backend.MicrophoneEnabled);
+        Assert.Empty(await backend.GetParticipantsAsync());
     }
 }
