@@ -35,9 +35,10 @@ public partial class MainWindow : Window
         viewModel.VoiceStateUpdated += connected => _ = ApplyPttAsync(_ptt.SetContext(viewModel.VoiceMode == "ptt", connected));
         viewModel.PushToTalkKeyChanged += () => _ = ApplyPttAsync(_ptt.ForceSafeMute());
         _pttTimer.Tick += async (_, _) => await ApplyPttAsync(_ptt.SampleKeyboard(IsPushToTalkKeyDown()));
-        _gameTimer.Tick += async (_, _) => await ObserveGameAsync();
-        _activationTimer.Tick += async (_, _) => await PollVoiceActivationAsync();
+        _gameTimer.Tick += async (_, _) => await ShowErrorsAsync(ObserveGameAsync);
+        _activationTimer.Tick += async (_, _) => await ShowErrorsAsync(PollVoiceActivationAsync);
         _activationTimer.Start();
+        viewModel.CloseVoiceAsync = CloseVoiceAsync;
         Closed += (_, _) => Application.Current.Shutdown();
     }
 
@@ -67,7 +68,7 @@ public partial class MainWindow : Window
             if (automaticJoinRequested) await _voice.JoinAutomaticallyAsync();
             return;
         }
-        _voice?.Close();
+        await CloseVoiceAsync();
         _ptt.ResetForServerSwitch();
         var voice = new VoiceWindow(_api, server, ViewModel, automaticJoinRequested) { Owner = this };
         voice.Closed += (_, _) =>
@@ -85,6 +86,35 @@ public partial class MainWindow : Window
         _pttTimer.Start();
         _gameTimer.Start();
         voice.Show();
+    }
+
+    /// <summary>
+    /// Closes the voice window, if one is open, and returns once it has closed, its final reports
+    /// sent.
+    /// </summary>
+    private async Task CloseVoiceAsync()
+    {
+        if (_voice is not { } voice) return;
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        voice.Closed += (_, _) => closed.TrySetResult();
+        voice.Close();
+        await closed.Task;
+    }
+
+    /// <summary>
+    /// Runs the work of an async void handler or a timer tick and shows its failure in
+    /// StatusMessage, so no exception ends the process.
+    /// </summary>
+    private async Task ShowErrorsAsync(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            ViewModel.StatusMessage = "Голос: " + ex.Message;
+        }
     }
 
     private async Task ApplyPttAsync(bool changed)
@@ -150,35 +180,35 @@ public partial class MainWindow : Window
 
     private async void ToggleMute_Click(object sender, RoutedEventArgs e)
     {
-        if (_voice is not null) await _voice.ToggleMuteAsync();
+        if (_voice is { } voice) await ShowErrorsAsync(voice.ToggleMuteAsync);
     }
 
     private async void Leave_Click(object sender, RoutedEventArgs e)
     {
-        if (_voice is not null) await _voice.LeaveAsync();
+        if (_voice is { } voice) await ShowErrorsAsync(voice.LeaveAsync);
     }
 
     private async void Rejoin_Click(object sender, RoutedEventArgs e)
     {
-        if (_voice is not null) await _voice.RejoinAsync();
+        if (_voice is { } voice) await ShowErrorsAsync(voice.RejoinAsync);
     }
 
     private async void MemberMute_Click(object sender, RoutedEventArgs e)
     {
-        if (_voice is not null && (sender as Button)?.Tag is VoiceParticipant { IsLocal: false } member)
-            await _voice.SetParticipantMutedAsync(member, !member.MutedByMe);
+        if (_voice is { } voice && (sender as Button)?.Tag is VoiceParticipant { IsLocal: false } member)
+            await ShowErrorsAsync(() => voice.SetParticipantMutedAsync(member, !member.MutedByMe));
     }
 
     private async void HoldToTalk_Down(object sender, MouseButtonEventArgs e)
     {
         HoldToTalk.CaptureMouse();
-        await ApplyPttAsync(_ptt.PointerDown());
+        await ShowErrorsAsync(() => ApplyPttAsync(_ptt.PointerDown()));
     }
 
     private async void HoldToTalk_Up(object sender, RoutedEventArgs e)
     {
         if (HoldToTalk.IsMouseCaptured) HoldToTalk.ReleaseMouseCapture();
-        await ApplyPttAsync(_ptt.PointerUp());
+        await ShowErrorsAsync(() => ApplyPttAsync(_ptt.PointerUp()));
     }
 
     [DllImport("user32.dll")]

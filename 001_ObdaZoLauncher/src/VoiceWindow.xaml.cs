@@ -666,29 +666,30 @@ public partial class VoiceWindow : Window
 
     private async void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
-        // The first close is cancelled so PTT release and leaving can be awaited. The close is
-        // then re-issued with _allowClose set. Repeat attempts during this are ignored.
-        if (!_allowClose)
+        // The first close is cancelled so PTT release, leaving and the final reports can be
+        // awaited before the window closes, and Closed tells the main window that all of them are
+        // done. The close is then re-issued with _allowClose set. Repeat attempts during this are
+        // ignored.
+        if (_allowClose)
         {
-            e.Cancel = true;
-            if (_closing)
-            {
-                return;
-            }
-
-            _closing = true;
-            await SetPttAsync(false);
-            if (_usingNative && _nativeBackend is not null)
-            {
-                await _nativeBackend.DisconnectAsync();
-            }
-            else
-            {
-                await ExecuteAsync("window.leaveVoice?.()");
-            }
-            _allowClose = true;
-            Dispatcher.BeginInvoke(Close);
             return;
+        }
+
+        e.Cancel = true;
+        if (_closing)
+        {
+            return;
+        }
+
+        _closing = true;
+        await SetPttAsync(false);
+        if (_usingNative && _nativeBackend is not null)
+        {
+            await _nativeBackend.DisconnectAsync();
+        }
+        else
+        {
+            await ExecuteAsync("window.leaveVoice?.()");
         }
 
         _navigationTimeout?.Cancel();
@@ -715,6 +716,8 @@ public partial class VoiceWindow : Window
             _nativeBackend = null;
         }
         _viewModel.UpdateVoiceState("Голос отключён", false, true, 0);
+        _allowClose = true;
+        Dispatcher.BeginInvoke(Close);
     }
 
     private async Task WatchNavigationTimeoutAsync(CancellationToken ct)

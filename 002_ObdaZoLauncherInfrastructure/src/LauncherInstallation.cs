@@ -36,12 +36,14 @@ public static class LauncherInstallation
 
     /// <summary>
     /// Returns true when this process has installed or found the stable EXE and started it with the
-    /// same arguments, so the caller should exit. A packaged process, one already running from the
-    /// stable path, and a copy blocked by a locked file go on from where they are.
+    /// same arguments, so the caller should exit. A packaged process, a build that is not one
+    /// single-file EXE (its assemblies have a Location), one already running from the stable path,
+    /// and a copy blocked by a locked file go on from where they are.
     /// </summary>
     public static bool InstallAndRelaunchIfNeeded(string[] args)
     {
         if (LauncherStoragePath.PackageFamilyName is not null) return false;
+        if (!string.IsNullOrEmpty(typeof(LauncherInstallation).Assembly.Location)) return false;
         var current = Environment.ProcessPath;
         if (string.IsNullOrWhiteSpace(current) || !File.Exists(current) || LauncherSelfUpdater.PathsEqual(current, StableExecutablePath)) return false;
         if (!File.Exists(StableExecutablePath) || ReadVersion(StableExecutablePath) is not { } stable || stable < (ReadVersion(current) ?? new Version(0, 0)))

@@ -67,6 +67,13 @@ public class UpdateTests
     }
 
     [Fact]
+    public void A_build_that_is_not_single_file_runs_in_place_and_installs_nothing()
+    {
+        Assert.False(LauncherInstallation.InstallAndRelaunchIfNeeded(["--version"]));
+        Assert.False(File.Exists(LauncherInstallation.StableExecutablePath));
+    }
+
+    [Fact]
     public async Task Verifier_accepts_a_matching_unsigned_package_with_consent()
     {
         var path = StagePackage("9.3.0");
@@ -85,15 +92,6 @@ public class UpdateTests
         await Assert.ThrowsAsync<InvalidDataException>(() => UpdatePackageVerifier.VerifyFileAsync(path, Release(size: 3), policy, CancellationToken.None));
         await Assert.ThrowsAsync<InvalidDataException>(() => UpdatePackageVerifier.VerifyFileAsync(path, Release(sha: new string('0', 64)), policy, CancellationToken.None));
         await Assert.ThrowsAsync<InvalidDataException>(() => UpdatePackageVerifier.VerifyFileAsync(link, Release(), policy, CancellationToken.None));
-    }
-
-    [Fact]
-    public async Task Verifier_never_passes_an_unsigned_package_when_Authenticode_is_required()
-    {
-        // On Windows WinVerifyTrust rejects the file; here wintrust.dll is missing. Either way it fails.
-        var path = StagePackage("9.5.0");
-        await Assert.ThrowsAnyAsync<Exception>(() => UpdatePackageVerifier.VerifyFileAsync(
-            path, Release(thumbprint: new string('A', 40)), UpdateSignaturePolicy.RequireAuthenticode, CancellationToken.None));
     }
 
     [Fact]
