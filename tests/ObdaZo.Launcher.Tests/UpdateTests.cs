@@ -10,8 +10,8 @@ public class UpdateTests
     private static readonly byte[] Package = "MZ fake launcher package"u8.ToArray();
     private static readonly string PackageHash = Convert.ToHexString(SHA256.HashData(Package));
 
-    private static UpdateRelease Release(string version = "9.1.0", long? size = null, string? sha = null, string thumbprint = "")
-        => new(version, "https://obdazo.ru/downloads/launcher.exe", size ?? Package.Length, sha ?? PackageHash, thumbprint, "", false, DateTime.UtcNow);
+    private static UpdateRelease Release(string version = "9.1.0", long? size = null, string? sha = null)
+        => new(version, "https://obdazo.ru/downloads/launcher.exe", size ?? Package.Length, sha ?? PackageHash, "", "", false, DateTime.UtcNow);
 
     private static string StagePackage(string version)
     {
