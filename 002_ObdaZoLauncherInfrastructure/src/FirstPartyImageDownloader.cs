@@ -52,6 +52,9 @@ public sealed class FirstPartyImageDownloader : IFirstPartyImageDownloader
         // one download.
         var lazy = _inflight.GetOrAdd(key, _ => new Lazy<Task<FirstPartyImagePayload>>(() => DownloadAndCacheAsync(uri), LazyThreadSafetyMode.ExecutionAndPublication));
         var task = lazy.Value;
+        // The finished download leaves the map even when every caller has stopped waiting, so a
+        // later request starts a fresh one.
+        _ = task.ContinueWith(_ => _inflight.TryRemove(new KeyValuePair<string, Lazy<Task<FirstPartyImagePayload>>>(key, lazy)), CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         // Cancellation stops only this caller's wait; the shared download keeps running for the
         // others.
         try { return await task.WaitAsync(ct); }

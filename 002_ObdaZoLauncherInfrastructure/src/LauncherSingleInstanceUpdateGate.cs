@@ -27,8 +27,9 @@ internal sealed class LauncherSingleInstanceUpdateLease : IDisposable
 
     public void Dispose()
     {
-        if (_owned) Release();
-        _mutex.Dispose();
+        // The handle is closed even when Release throws on another thread.
+        try { if (_owned) Release(); }
+        finally { _mutex.Dispose(); }
     }
 }
 

@@ -57,8 +57,9 @@ public sealed class LauncherSnapshotCache
                 File.ReadAllText(_path),
                 JsonOptions);
             // A snapshot older than 7 days, or one whose session has already expired, counts as a
-            // miss. Example: saved 8 days ago gives null even if the session is still valid.
-            if (snapshot is null || snapshot.SavedAtUtc < DateTime.UtcNow.AddDays(-7) ||
+            // miss, and so does one with no profile or server list. Example: saved 8 days ago gives
+            // null even if the session is still valid.
+            if (snapshot?.Profile is null || snapshot.Servers is null || snapshot.SavedAtUtc < DateTime.UtcNow.AddDays(-7) ||
                 snapshot.Profile.SessionExpiresAt <= DateTime.UtcNow) return null;
             return snapshot;
         }

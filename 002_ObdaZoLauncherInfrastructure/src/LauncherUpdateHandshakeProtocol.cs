@@ -178,6 +178,13 @@ internal static class LauncherUpdateHandshakeProtocol
             {
                 EnsureHandshakeDirectory();
                 var info = new FileInfo(descriptor.ReadyPath);
+                // An empty regular file is one the child has created but not yet written, so it is
+                // polled again.
+                if ((info.Attributes & FileAttributes.ReparsePoint) == 0 && info.Length == 0)
+                {
+                    await Task.Delay(100, ct);
+                    continue;
+                }
                 // Отсекаем ссылку или файл неожиданного размера до чтения.
                 if ((info.Attributes & FileAttributes.ReparsePoint) != 0 ||
                     info.Length is < 1 or > 256)

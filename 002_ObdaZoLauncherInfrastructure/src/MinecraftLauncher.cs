@@ -50,11 +50,12 @@ public sealed class MinecraftLauncher : IMinecraftLauncher
         if (packages is null) return null;
 
         var prefix = LauncherValidation.MinecraftPackagePrefix(server);
-        // The ordinal descending sort picks one entry when several versions are registered; it
-        // compares text, not version numbers.
+        // When several versions are registered, the highest version number wins; names whose
+        // version does not parse come last, in descending ordinal order.
         var name = packages.GetSubKeyNames()
             .Where(x => x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            .OrderByDescending(x => x, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(x => Version.TryParse(x.Split('_').ElementAtOrDefault(1), out var parsed) ? parsed : null)
+            .ThenByDescending(x => x, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
         if (string.IsNullOrWhiteSpace(name)) return null;
 

@@ -218,9 +218,10 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
         // error path as the other calls instead of reading as "no update".
         var dto = (await ReadAsync<UpdateEnvelope>(response, ct)).Release;
         // A missing release maps to null, meaning no update is offered. Missing thumbprint and
-        // notes become empty strings so callers never test those two for null.
+        // notes become empty strings so callers never test those two for null; a missing download
+        // address stays empty, so the downloader refuses it.
         return dto is null ? null : new UpdateRelease(dto.Version,
-            Absolute(dto.DownloadUrl, "/assets/server_default_logo.png"), dto.SizeBytes, dto.Sha256,
+            string.IsNullOrWhiteSpace(dto.DownloadUrl) ? string.Empty : Absolute(dto.DownloadUrl), dto.SizeBytes, dto.Sha256,
             dto.SignatureThumbprint ?? string.Empty, dto.ReleaseNotes ?? string.Empty, dto.Mandatory,
             dto.CreatedAt);
     }

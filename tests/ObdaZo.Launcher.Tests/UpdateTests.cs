@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using ObdaZo.Launcher.Core;
 using ObdaZo.Launcher.Infrastructure;
@@ -133,6 +134,22 @@ public class UpdateTests
         await LauncherSelfUpdater.CleanupBootstrapAfterReadyAsync(bootstrap, CancellationToken.None);
         await LauncherSelfUpdater.CleanupBootstrapAfterReadyAsync(" ", CancellationToken.None);
         Assert.False(File.Exists(bootstrap));
+    }
+
+    [Fact]
+    public async Task Ready_wait_polls_again_while_the_ready_file_is_still_empty()
+    {
+        var handshake = LauncherUpdateHandshakeProtocol.CreateForBootstrap("9.5.0");
+        using var child = Process.Start("sleep", "10");
+        try
+        {
+            File.WriteAllBytes(handshake.ReadyPath, []);
+            var wait = LauncherUpdateHandshakeProtocol.WaitForReadyAsync(handshake, child, TimeSpan.FromSeconds(10), CancellationToken.None);
+            await Task.Delay(300);
+            File.WriteAllText(handshake.ReadyPath, handshake.ReadyContent(child.Id));
+            await wait;
+        }
+        finally { child.Kill(); }
     }
 
     [Fact]
