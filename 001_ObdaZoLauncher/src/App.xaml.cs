@@ -259,14 +259,15 @@ public partial class App : Application
     }
     /// <summary>
     /// The waits are unregistered before the handles are disposed, so no callback fires on a
-    /// disposed handle; the mutex is released last.
+    /// disposed handle; the mutex is released last. The host is stopped synchronously, since the
+    /// dispatcher is shutting down and an await would not come back here.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         _updateAbortWait?.Unregister(null);
         _activationWait?.Unregister(null);
         _activationEvent?.Dispose();
-        if (_host is not null) { await _host.StopAsync(); _host.Dispose(); }
+        if (_host is not null) { _host.StopAsync().GetAwaiter().GetResult(); _host.Dispose(); }
         _updateHandshake?.Dispose();
         _mutex?.Dispose(); base.OnExit(e);
     }

@@ -30,7 +30,7 @@ public sealed class ServerAvatar : Grid
 
     public static readonly DependencyProperty BackgroundBrushProperty =
         DependencyProperty.Register(nameof(BackgroundBrush), typeof(Brush), typeof(ServerAvatar),
-            new PropertyMetadata(new SolidColorBrush(Color.FromRgb(7, 16, 32))));
+            new PropertyMetadata(new SolidColorBrush(Color.FromRgb(7, 16, 32)), OnImagePropertyChanged));
 
     private readonly FirstPartyImage _image;
     private readonly Ellipse _background;
@@ -87,6 +87,10 @@ public sealed class ServerAvatar : Grid
         // The circle uses the shorter side, so a 100x60 control draws a 60-wide avatar centred in
         // it.
         var outer = Math.Max(0, Math.Min(ActualWidth, ActualHeight));
+        // The background fills the centred outer square, so it stays a circle in a non-square cell.
+        var outerMarginX = (ActualWidth - outer) / 2d;
+        var outerMarginY = (ActualHeight - outer) / 2d;
+        _background.Margin = new Thickness(outerMarginX, outerMarginY, outerMarginX, outerMarginY);
         // A ring thicker than the radius is limited to the radius, so the inner diameter never
         // goes negative.
         var strokeInset = Math.Min(RingThickness, outer / 2d);
@@ -99,8 +103,9 @@ public sealed class ServerAvatar : Grid
         // The clip is in the image's own coordinates, so its centre is half the inner diameter,
         // not the control's centre.
         _image.Clip = new EllipseGeometry(new Point(innerDiameter / 2d, innerDiameter / 2d), innerDiameter / 2d, innerDiameter / 2d);
-        // A WPF stroke is centred on the ellipse edge; insetting by half the thickness places the
-        // whole ring inside the bounds and meeting the image edge.
-        _ring.Margin = new Thickness(strokeInset / 2d);
+        // A WPF stroke is centred on the ellipse edge; insetting the centred outer square by half
+        // the thickness places the whole ring inside the bounds and meeting the image edge.
+        _ring.Margin = new Thickness(outerMarginX + strokeInset / 2d, outerMarginY + strokeInset / 2d,
+            outerMarginX + strokeInset / 2d, outerMarginY + strokeInset / 2d);
     }
 }
