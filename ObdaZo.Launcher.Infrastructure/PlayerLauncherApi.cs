@@ -43,7 +43,7 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
         // Every relative avatar path is made absolute against the site; if none is set, the
         // default server logo is used.
         var user = new LauncherUser(value.User.Id, value.User.Email, value.User.Nickname,
-            value.User.Role, Absolute(value.User.Avatar, "/assets/server_default_logo.png"),
+            value.User.Role, Absolute(value.User.Avatar, FirstPartyUriPolicy.DefaultLogoPath),
             value.User.MinecraftGamertag, value.User.MinecraftXuid, value.User.XuidLinked);
         var subscription = new Subscription(value.Subscription.Active, value.Subscription.Plan,
             value.Subscription.IsLifetime, value.Subscription.IsTrial, value.Subscription.DaysLeft,
@@ -77,7 +77,7 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
         // Chat fields are normalized here so the UI sees no nulls: avatar paths become absolute
         // with a default logo, and a missing role becomes an empty string.
         return new ServerChat(value.Messages.Select(x => new ServerChatMessage(x.Id, x.ParentId, x.UserId,
-            x.Nickname, Absolute(x.AvatarPath, "/assets/server_default_logo.png"), x.Body, x.CreatedAt,
+            x.Nickname, Absolute(x.AvatarPath, FirstPartyUriPolicy.DefaultLogoPath), x.Body, x.CreatedAt,
             x.EditedAt, x.CanEdit, x.CanDelete, x.Role ?? string.Empty, x.ServerOwner, x.Likes,
             x.Dislikes, x.ViewerReaction, x.CanBan)).ToArray(), value.Access ?? new ServerChatAccess(true, null, false));
     }
@@ -444,7 +444,7 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
         );
     }
 
-    private string Absolute(string? value, string fallback = "/assets/server_default_logo.png") => string.IsNullOrWhiteSpace(value) ? new Uri(http.BaseAddress!, fallback.TrimStart('/')).ToString() : Uri.TryCreate(value, UriKind.Absolute, out var uri) ? uri.ToString() : new Uri(http.BaseAddress!, value.TrimStart('/')).ToString();
+    private string Absolute(string? value, string fallback = FirstPartyUriPolicy.DefaultLogoPath) => string.IsNullOrWhiteSpace(value) ? new Uri(http.BaseAddress!, fallback.TrimStart('/')).ToString() : Uri.TryCreate(value, UriKind.Absolute, out var uri) ? uri.ToString() : new Uri(http.BaseAddress!, value.TrimStart('/')).ToString();
 
     /// <summary>
     /// Web defaults use camelCase naming; snake_case fields rely on explicit JsonPropertyName
@@ -460,9 +460,9 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
     /// Logo and banner go through FirstPartyUriPolicy, while the owner avatar uses Absolute, so
     /// only the images use that policy's rules; a null channel becomes an empty string.
     /// </summary>
-    private GameServer ToServer(ServerDto x) => new(x.Id, x.Title, x.Ip, x.Port, x.Description, FirstPartyUriPolicy.NormalizeImageUrl(x.LogoPath, "/assets/server_default_logo.png"), x.Status, x.PlayersOnline, x.PlayersMax, x.PingMs, x.City, x.Region, x.OwnerId, x.OwnerNickname, Absolute(x.OwnerAvatar, "/assets/server_default_logo.png"), x.PanelManaged, x.IsOwner, x.OwnerVerified, x.VoiceOnline, x.Comments, x.Likes, x.Rating, x.LikedByViewer, FirstPartyUriPolicy.NormalizeImageUrl(x.BannerPath, "/assets/server-catalog-hero-v1.jpg"), x.BedrockProtocol, x.BedrockVersion, x.ServerChannel ?? string.Empty);
+    private GameServer ToServer(ServerDto x) => new(x.Id, x.Title, x.Ip, x.Port, x.Description, FirstPartyUriPolicy.NormalizeImageUrl(x.LogoPath, FirstPartyUriPolicy.DefaultLogoPath), x.Status, x.PlayersOnline, x.PlayersMax, x.PingMs, x.City, x.Region, x.OwnerId, x.OwnerNickname, Absolute(x.OwnerAvatar, FirstPartyUriPolicy.DefaultLogoPath), x.PanelManaged, x.IsOwner, x.OwnerVerified, x.VoiceOnline, x.Comments, x.Likes, x.Rating, x.LikedByViewer, FirstPartyUriPolicy.NormalizeImageUrl(x.BannerPath, FirstPartyUriPolicy.DefaultBannerPath), x.BedrockProtocol, x.BedrockVersion, x.ServerChannel ?? string.Empty);
 
-    private ServerPlayer ToPlayer(PlayerDto x) => new(x.Gamertag, x.IsOnline, x.TotalSeconds, x.UserId, x.Nickname, Absolute(x.Avatar, "/assets/server_default_logo.png"));
+    private ServerPlayer ToPlayer(PlayerDto x) => new(x.Gamertag, x.IsOnline, x.TotalSeconds, x.UserId, x.Nickname, Absolute(x.Avatar, FirstPartyUriPolicy.DefaultLogoPath));
 
     private static CityItem ToCity(CityDto x) => new(x.Id, x.Name, x.Region);
 

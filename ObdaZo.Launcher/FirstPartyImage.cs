@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using ObdaZo.Launcher.Infrastructure;
 namespace ObdaZo.Launcher;
 public sealed record FirstPartyImageSourceResult(BitmapSource? Source, bool UsedFallback, string? PrimaryError)
 {
@@ -14,7 +15,7 @@ public sealed record FirstPartyImageSourceResult(BitmapSource? Source, bool Used
 public sealed class FirstPartyImage : Image
 {
     public static readonly DependencyProperty SourceUrlProperty = DependencyProperty.Register(nameof(SourceUrl), typeof(string), typeof(FirstPartyImage), new PropertyMetadata(string.Empty, OnImagePropertyChanged));
-    public static readonly DependencyProperty FallbackUrlProperty = DependencyProperty.Register(nameof(FallbackUrl), typeof(string), typeof(FirstPartyImage), new PropertyMetadata("/assets/server_default_logo.png", OnImagePropertyChanged));
+    public static readonly DependencyProperty FallbackUrlProperty = DependencyProperty.Register(nameof(FallbackUrl), typeof(string), typeof(FirstPartyImage), new PropertyMetadata(FirstPartyUriPolicy.DefaultLogoPath, OnImagePropertyChanged));
     public static readonly DependencyProperty BannerProperty = DependencyProperty.Register(nameof(Banner), typeof(bool), typeof(FirstPartyImage), new PropertyMetadata(false, OnImagePropertyChanged));
     private static readonly DependencyPropertyKey LoadFailureVisibilityPropertyKey = DependencyProperty.RegisterReadOnly(nameof(LoadFailureVisibility), typeof(Visibility), typeof(FirstPartyImage), new PropertyMetadata(Visibility.Collapsed));
     public static readonly DependencyProperty LoadFailureVisibilityProperty = LoadFailureVisibilityPropertyKey.DependencyProperty;

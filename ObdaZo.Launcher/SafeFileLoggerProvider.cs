@@ -41,10 +41,9 @@ public sealed partial class SafeFileLoggerProvider : ILoggerProvider
 
             try
             {
-                // Passes the line, an 8 MiB size bound (8 * 1024 * 1024 bytes) and the value 3 to
-                // BoundedLogFile.
+                // BoundedLogFile's defaults bound the log at 8 MiB with three archives.
                 BoundedLogFile.Append(path,
-                    $"{DateTime.UtcNow:O} {level} {category} {message}{Environment.NewLine}", 8_388_608L, 3);
+                    $"{DateTime.UtcNow:O} {level} {category} {message}{Environment.NewLine}");
             }
             catch (IOException) { /* Logging must fail open; the app is the source of truth. */ }
             catch (UnauthorizedAccessException) { /* A read-only log directory must not crash the app. */ }

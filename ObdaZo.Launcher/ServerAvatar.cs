@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using ObdaZo.Launcher.Infrastructure;
 
 namespace ObdaZo.Launcher;
 
@@ -18,7 +19,7 @@ public sealed class ServerAvatar : Grid
 
     public static readonly DependencyProperty FallbackUrlProperty =
         DependencyProperty.Register(nameof(FallbackUrl), typeof(string), typeof(ServerAvatar),
-            new PropertyMetadata("/assets/server_default_logo.png", OnImagePropertyChanged));
+            new PropertyMetadata(FirstPartyUriPolicy.DefaultLogoPath, OnImagePropertyChanged));
 
     public static readonly DependencyProperty RingBrushProperty =
         DependencyProperty.Register(nameof(RingBrush), typeof(Brush), typeof(ServerAvatar),
