@@ -146,10 +146,8 @@ public static class LauncherSelfUpdater
         LauncherSelfUpdateCommand command, CancellationToken ct)
     {
         ValidateCommand(command);
-        var updateGate = await LauncherUpdateConcurrencyGate.AcquireForBootstrapAsync(
+        using var updateGate = await LauncherUpdateConcurrencyGate.AcquireForBootstrapAsync(
             TimeSpan.FromSeconds(5), ct);
-        try
-        {
         string target = LauncherInstallation.StableExecutablePath;
         await WaitForParentAsync(command.ParentProcessId, target, ct);
         await WaitForExclusiveAccessAsync(target, TimeSpan.FromSeconds(15), ct);
@@ -227,12 +225,6 @@ public static class LauncherSelfUpdater
         // rollback path.
         CleanupSuccessfulUpdateArtifacts(command.PackagePath, command.Version);
         return new(command.Version, rollback!);
-        }
-        finally
-        {
-            // The null-conditional allows for the acquire call returning no gate.
-            updateGate?.Dispose();
-        }
     }
 
     public static LauncherApplicationHandshake? TryCreateApplicationHandshake(IEnumerable<string> arguments) =>
@@ -301,7 +293,6 @@ public static class LauncherSelfUpdater
         while (true)
         {
             ct.ThrowIfCancellationRequested();
-            int outcome = 0;
             try
             {
                 // Opening with FileShare.None succeeds only when no other handle is open, which
@@ -309,15 +300,11 @@ public static class LauncherSelfUpdater
                 using (new FileStream(
                     path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return;
             }
-            catch (IOException) when (DateTime.UtcNow < deadline) { outcome = 1; }
-            catch (UnauthorizedAccessException) when (DateTime.UtcNow < deadline) { outcome = 2; }
+            catch (IOException) when (DateTime.UtcNow < deadline) { }
+            catch (UnauthorizedAccessException) when (DateTime.UtcNow < deadline) { }
             catch (IOException) { throw new TimeoutException("EXE Launcher остаётся заблокированным. Обновление не применено."); }
             catch (UnauthorizedAccessException) { throw new TimeoutException("EXE Launcher остаётся заблокированным. Обновление не применено."); }
-            switch (outcome)
-            {
-                case 1: await Task.Delay(100, ct); continue;
-                case 2: await Task.Delay(100, ct); continue;
-            }
+            await Task.Delay(100, ct);
         }
     }
 
@@ -399,7 +386,6 @@ internal static class AtomicLauncherFile
         // volume and the target is swapped in one step.
         string candidate = targetPath + ".new-" + Guid.NewGuid().ToString("N");
         string restore = targetPath + ".restore-" + Guid.NewGuid().ToString("N");
-        string failed = targetPath + ".failed-" + Guid.NewGuid().ToString("N");
         // With no prior target there is no rollback and null is returned, so callers must allow
         // for a null rollback.
         bool hadTarget = File.Exists(targetPath);
@@ -413,7 +399,7 @@ internal static class AtomicLauncherFile
             {
                 // Only letters, digits, '-' and '.' from the version string are kept, so it is
                 // safe as part of a file name. With no version the file is marked "unknown".
-                string safe = new(((FileVersionInfo.GetVersionInfo(targetPath).FileVersion) ?? "unknown").Where(c => char.IsLetterOrDigit(c) || c is '-' or '.').ToArray());
+                string safe = new((FileVersionInfo.GetVersionInfo(targetPath).FileVersion ?? "unknown").Where(c => char.IsLetterOrDigit(c) || c is '-' or '.').ToArray());
                 rollback = Path.Combine(rollbackDirectory, $"ObdaZo.Launcher-{safe}-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.exe");
                 File.Copy(targetPath, rollback, overwrite: false);
                 // The backup is verified before the swap, so a restore never brings back a damaged
@@ -455,7 +441,6 @@ internal static class AtomicLauncherFile
             // candidate no longer exists, so the delete does nothing.
             TryDelete(candidate);
             TryDelete(restore);
-            TryDelete(failed);
         }
     }
 
@@ -467,7 +452,6 @@ internal static class AtomicLauncherFile
     {
         if (!File.Exists(rollbackPath)) throw new FileNotFoundException("Rollback Launcher не найден.", rollbackPath);
         string restore = targetPath + ".restore-" + Guid.NewGuid().ToString("N");
-        string failed = targetPath + ".failed-" + Guid.NewGuid().ToString("N");
         File.Copy(rollbackPath, restore, overwrite: false);
         try
         {
@@ -476,7 +460,7 @@ internal static class AtomicLauncherFile
         }
         finally
         {
-            TryDelete(restore); TryDelete(failed);
+            TryDelete(restore);
         }
     }
 
