@@ -60,9 +60,9 @@ public sealed class MinecraftLauncher : IMinecraftLauncher
         if (string.IsNullOrWhiteSpace(name)) return null;
 
         // Package name: Microsoft.MinecraftUWP_ver_architecture__publisher.
-        var version = name.Split('_', StringSplitOptions.None);
+        var parts = name.Split('_', StringSplitOptions.None);
         // A name with no underscore yields null, not an exception.
-        return version.Length >= 2 ? NormalizeVersion(version[1]) : null;
+        return parts.Length >= 2 ? NormalizeVersion(parts[1]) : null;
     }
 
     public bool IsRunning(GameServer? server = null)

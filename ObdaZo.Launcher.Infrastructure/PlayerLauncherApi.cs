@@ -403,7 +403,7 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
                ?? throw new InvalidDataException("Пустой ответ сервера.");
     }
 
-    private static async Task<System.Exception> ErrorAsync(
+    private static async Task<Exception> ErrorAsync(
         HttpResponseMessage response,
         CancellationToken ct
     )
@@ -414,12 +414,12 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
         // parse errors are swallowed and the message stays null.
         try
         {
-            using var document = System.Text.Json.JsonDocument.Parse(text);
+            using var document = JsonDocument.Parse(text);
             message = document.RootElement.TryGetProperty("error", out var e)
                 ? e.GetString()
                 : null;
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
         }
         // Unauthorized and TooManyRequests always use fixed text and ignore the body's "error";
@@ -437,7 +437,7 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
         };
         // The status code travels on the exception so callers can branch on it without parsing the
         // message text.
-        return new System.Net.Http.HttpRequestException(
+        return new HttpRequestException(
             final,
             null,
             response.StatusCode
@@ -450,8 +450,8 @@ public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore token
     /// Web defaults use camelCase naming; snake_case fields rely on explicit JsonPropertyName
     /// attributes on the records.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions Json
-        = new(System.Text.Json.JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions Json
+        = new(JsonSerializerDefaults.Web)
         {
             PropertyNameCaseInsensitive = true
         };

@@ -19,7 +19,7 @@ public static class VoiceWebViewPolicy
     /// </summary>
     public static string AdditionalBrowserArguments => ReadAdditionalBrowserArguments();
 
-    public static string UserDataFolder => Path.Combine(ObdaZo.Launcher.Infrastructure.LauncherStoragePath.Current, "webview2", "voice");
+    public static string UserDataFolder => Path.Combine(LauncherStoragePath.Current, "webview2", "voice");
 
     public static byte[] LoadEmbeddedPage()
     {
