@@ -6,7 +6,7 @@ using ObdaZo.Launcher.Core;
 
 namespace ObdaZo.Launcher.Infrastructure;
 
-public sealed partial class PlayerLauncherApi(HttpClient http, ITokenStore tokens) : IPlayerLauncherApi
+public sealed class PlayerLauncherApi(HttpClient http, ITokenStore tokens) : IPlayerLauncherApi
 {
     /// <summary>
     /// Link start and poll go through the bare HttpClient, not SendAsync, because no account token
