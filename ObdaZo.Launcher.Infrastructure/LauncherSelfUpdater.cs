@@ -480,5 +480,3 @@ internal static class AtomicLauncherFile
         catch (UnauthorizedAccessException) { }
     }
 }
-
-public sealed record LauncherSnapshot(LauncherProfile Profile, IReadOnlyList<GameServer> Servers, DateTime SavedAtUtc);

@@ -3,6 +3,8 @@ using ObdaZo.Launcher.Core;
 
 namespace ObdaZo.Launcher.Infrastructure;
 
+public sealed record LauncherSnapshot(LauncherProfile Profile, IReadOnlyList<GameServer> Servers, DateTime SavedAtUtc);
+
 public sealed class LauncherSnapshotCache
 {
     private readonly string _path;

@@ -201,7 +201,7 @@ public partial class VoiceWindow : Window
             {
                 if (!string.IsNullOrWhiteSpace(status))
                 {
-                    Dispatcher.BeginInvoke(() => NativeStatus.Text = status);
+                    Dispatcher.BeginInvoke(() => StatusText.Text = status);
                 }
             };
             _ready = true;
@@ -287,7 +287,7 @@ public partial class VoiceWindow : Window
 
             // A microphone error is reported so the join gate can allow a retry.
             _joinRequests.Observe(state.Connected, !string.IsNullOrWhiteSpace(state.MicrophoneError));
-            NativeStatus.Text = state.Status ?? "Голосовая комната";
+            StatusText.Text = state.Status ?? "Голосовая комната";
             var members = (state.Members ?? Array.Empty<VoiceMemberState>())
                 .Select(x => new VoiceParticipant(
                     x.Identity ?? string.Empty,
@@ -331,7 +331,7 @@ public partial class VoiceWindow : Window
                 }
             }
             _viewModel.UpdateVoiceState(
-                NativeStatus.Text,
+                StatusText.Text,
                 state.Connected,
                 state.Muted,
                 state.Participants,
@@ -381,7 +381,7 @@ public partial class VoiceWindow : Window
         }
         catch (JsonException)
         {
-            NativeStatus.Text = "Некорректное состояние голосовой комнаты.";
+            StatusText.Text = "Некорректное состояние голосовой комнаты.";
         }
     }
 
@@ -594,7 +594,7 @@ public partial class VoiceWindow : Window
                 return;
             }
 
-            NativeStatus.Text = "Получаю короткоживущий токен…";
+            StatusText.Text = "Получаю короткоживущий токен…";
             var join = await _api.GetVoiceTokenAsync(_server.Id, CancellationToken.None);
             VoiceConnectionPolicy.Validate(join, _server.Id);
             var mode = VoiceConnectionPolicy.NormalizeMode(_viewModel.Settings.VoiceMode);
@@ -604,7 +604,7 @@ public partial class VoiceWindow : Window
                 {
                     throw new InvalidOperationException("Native LiveKit backend не инициализирован.");
                 }
-                NativeStatus.Text = "Native LiveKit: подключение с короткоживущим токеном…";
+                StatusText.Text = "Native LiveKit: подключение с короткоживущим токеном…";
                 await _nativeBackend.ConnectAsync(join, mode == "ptt", CancellationToken.None);
                 if (mode == "auto")
                 {
@@ -636,7 +636,7 @@ public partial class VoiceWindow : Window
                 new JsonSerializerOptions(JsonSerializerDefaults.Web));
             await Web.ExecuteScriptAsync($"window.configureVoice({serialized})");
             var prefix = _automaticJoinRequested ? "Автоматический вход" : "Вход";
-            NativeStatus.Text = mode == "ptt"
+            StatusText.Text = mode == "ptt"
                 ? $"{prefix}; чтобы говорить, удерживайте {pttKey}"
                 : $"{prefix} и включение микрофона…";
         }
@@ -738,7 +738,7 @@ public partial class VoiceWindow : Window
 
     private void SetVoiceStatus(string status)
     {
-        NativeStatus.Text = status;
+        StatusText.Text = status;
         _viewModel.UpdateVoiceState(status, false, true, 0);
     }
 
@@ -750,7 +750,7 @@ public partial class VoiceWindow : Window
         var status = message.StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
             ? message
             : "Ошибка голосового подключения: " + message;
-        NativeStatus.Text = status;
+        StatusText.Text = status;
         _viewModel.UpdateVoiceState(status, false, true, 0);
     }
 
@@ -896,7 +896,7 @@ public partial class VoiceWindow : Window
             var status = connected
                 ? $"Native LiveKit {_nativeBackend.SdkVersion} · {members.Length} участн."
                 : "Native LiveKit отключён";
-            NativeStatus.Text = status;
+            StatusText.Text = status;
             _viewModel.UpdateVoiceState(status, connected, !_nativeBackend.MicrophoneEnabled, members.Length, members);
             // Backend counters are clamped to long.MaxValue before the cast.
             _lastAudioBytes = (long)Math.Min(long.MaxValue, _nativeBackend.AudioBytesSent);
