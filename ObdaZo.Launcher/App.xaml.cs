@@ -150,22 +150,22 @@ public partial class App : Application
             .ConfigureServices(services =>
             {
                 services.AddSingleton(_runtimeMode);
-                services.AddSingleton<Core.ITokenStore, DpapiTokenStore>();
-                services.AddSingleton<Core.ISettingsStore, JsonSettingsStore>();
-                services.AddSingleton<Core.IMinecraftLauncher, MinecraftLauncher>();
+                services.AddSingleton<ITokenStore, DpapiTokenStore>();
+                services.AddSingleton<ISettingsStore, JsonSettingsStore>();
+                services.AddSingleton<IMinecraftLauncher, MinecraftLauncher>();
                 // The startup registration is picked by mode, so a local candidate's Apply is a
                 // no-op.
                 if (_runtimeMode.IsLocalCandidate)
                 {
                     // Локальный кандидат обновления не имеет права трогать сохранённую автозагрузку пользователя.
-                    services.AddSingleton<Core.IStartupRegistration, LocalCandidateStartupRegistration>();
+                    services.AddSingleton<IStartupRegistration, LocalCandidateStartupRegistration>();
                 }
                 else
                 {
-                    services.AddSingleton<Core.IStartupRegistration, Infrastructure.StartupRegistration>();
+                    services.AddSingleton<IStartupRegistration, StartupRegistration>();
                 }
-                services.AddSingleton<Infrastructure.LauncherSnapshotCache>();
-                services.AddHttpClient<Core.IPlayerLauncherApi, PlayerLauncherApi>(client =>
+                services.AddSingleton<LauncherSnapshotCache>();
+                services.AddHttpClient<IPlayerLauncherApi, PlayerLauncherApi>(client =>
                     {
                         client.BaseAddress = FirstPartyUriPolicy.Origin;
                         client.Timeout = TimeSpan.FromSeconds(20);
